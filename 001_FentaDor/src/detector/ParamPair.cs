@@ -1,0 +1,14 @@
+using System;
+using System.Runtime.Remoting.Messaging;
+
+namespace detector
+{
+    /// <summary>
+    /// Pair of raw pointers; it owns neither of them and frees nothing.
+    /// </summary>
+    public struct ParamPair
+    {
+        public IntPtr Key;
+        public IntPtr Value;
+    }
+}

@@ -248,7 +248,7 @@ namespace InstallationApp
         private readonly Size _designLogicalClientSize = new Size(600, 400); // 逻辑 96 DPI，用于 DPI 尺寸换算
         public MainForm(string model, string packagePath)
         {
-            model = ModelValue.modelValue;
+            model ??= ModelValue.modelValue;
             Logs.Info("MainForm initialize model ：" + model);
             if (model == "install-ui")
             {
@@ -468,6 +468,8 @@ namespace InstallationApp
             try
             {
                 Logs.Info("[SilentUninstall] Start silent uninstall flow. Skip WebView2/UI.");
+                // 先让 Load 返回：卸载程序不存在时下面会立即 Close()，不能发生在窗口创建过程中
+                await Task.Yield();
 
                 // 默认删除用户数据
                 _deleteUserData = true;

@@ -34,6 +34,11 @@ namespace InstallationApp.Device
         public static int HTCAPTION = 2;
 
         /// <summary>
+        /// 取离窗口最近的显示器
+        /// </summary>
+        public const uint MONITOR_DEFAULTTONEAREST = 2;
+
+        /// <summary>
         /// ReleaseCapture followed by WM_NCLBUTTONDOWN with HTCAPTION makes the system treat a
         /// click as a title bar drag, which moves a borderless window.
         /// </summary>

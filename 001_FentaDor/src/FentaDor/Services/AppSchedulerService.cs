@@ -73,7 +73,7 @@ namespace FentaDor.Services
                 if (!deviceWatcher.IsConnected)
                 {
                     LogHelper.Info("Device not connected, start MagiCenter from registry (without device).");
-                    MagiCenterSchedulerService.Instance.StartMagiCenter(isDevicePlugged: false, RecentlyBooted: true);
+                    MagiCenterSchedulerService.Instance.StartMagiCenter(isDevicePlugged: false, watcherNullOrInitialScan: true);
                 }
                 else
                 {

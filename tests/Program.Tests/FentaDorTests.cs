@@ -118,20 +118,28 @@ namespace Program.Tests
         public void SecondServiceInOneProcessDoesNotStart()
         {
             Environment.SetEnvironmentVariable("LUDP_EVENTS", EventsFile);
-            using (var first = new Service())
-            using (var second = new Service())
+            try
             {
-                first.StartService(new string[0]);
-                WaitUntil(() => EventLines().Length > 0, "the first service's events");
+                using (var first = new Service())
+                using (var second = new Service())
+                {
+                    first.StartService(new string[0]);
+                    WaitUntil(() => EventLines().Length > 0, "the first service's events");
 
-                // A mutex is re-entrant for the thread that owns it, so the second starts elsewhere.
-                var other = new Thread(() => second.StartService(new string[0]));
-                other.Start();
-                other.Join();
-                Thread.Sleep(1500);
-                Assert.Single(EventLines(), line => line.Contains("magicenter_detector_selfstartup"));
+                    // A mutex is re-entrant for the thread that owns it, so the second starts elsewhere.
+                    var other = new Thread(() => second.StartService(new string[0]));
+                    other.Start();
+                    other.Join();
+                    Thread.Sleep(1500);
+                    Assert.Single(EventLines(), line => line.Contains("magicenter_detector_selfstartup"));
+                }
             }
-            EcoQoSHelper.SetProcessEcoQoS(Process.GetCurrentProcess().Handle, false);
+            finally
+            {
+                // The service lowered this process's priority; the programs the next tests start
+                // would inherit it.
+                EcoQoSHelper.SetProcessEcoQoS(Process.GetCurrentProcess().Handle, false);
+            }
         }
 
         [Fact]

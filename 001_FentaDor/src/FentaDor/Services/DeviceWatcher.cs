@@ -57,11 +57,13 @@ namespace FentaDor.Services
         private void Scan(bool raiseEvents)
         {
             bool wasConnected;
+            bool isConnected;
             bool changed;
             lock (_scanLock)
             {
                 var deviceId = DetectorWrap.GetPresentDeviceIds().FirstOrDefault();
-                wasConnected = IsConnected;
+                wasConnected = _deviceId != null;
+                isConnected = deviceId != null;
                 changed = deviceId != _deviceId;
                 _deviceId = deviceId;
             }
@@ -71,8 +73,8 @@ namespace FentaDor.Services
 
             try
             {
-                if (wasConnected != IsConnected)
-                    Updated?.Invoke(IsConnected);
+                if (wasConnected != isConnected)
+                    Updated?.Invoke(isConnected);
                 else
                     InternalUpdated?.Invoke();
             }

@@ -1,7 +1,7 @@
 /*
  * Stand-in for the Windows API calls the two programs make (kernel32, user32, dwmapi, shcore),
  * used only off Windows: built as libwin32.so beside each program and reached through the
- * dllmap entries of its App.config.
+ * dllmap entries of its app config here (FentaDor.exe.config, InstallationApp.exe.config).
  */
 #include <dirent.h>
 #include <stdint.h>

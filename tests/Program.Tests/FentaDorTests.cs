@@ -16,7 +16,7 @@ namespace Program.Tests
     /// </summary>
     public class FentaDorTests : ProgramTestBase
     {
-        private static readonly string FentaDorExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FentaDor.exe");
+        private static readonly string FentaDorExe = Path.Combine(TestFolder, "FentaDor.exe");
 
         /// <summary>
         /// Runs FentaDor with the launch argument until MagiCenter has been launched.

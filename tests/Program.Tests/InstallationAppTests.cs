@@ -118,7 +118,14 @@ namespace Program.Tests
                 run.WaitForLine("\"percent\":100");
                 Assert.Equal("post: {\"type\":\"done\",\"exitCode\":0}", run.WaitForLine("\"done\""));
 
-                run.Send("{\"action\":\"retry-uninstall\"}");
+                // The first run ends just after it posts done; a retry before that is dropped, so retry
+                // until the second run posts its first progress.
+                int linesSoFar = run.Output().Length;
+                ProgramRun.Until(() =>
+                {
+                    run.Send("{\"action\":\"retry-uninstall\"}");
+                    return run.Output().Skip(linesSoFar).Any(line => line.Contains("\"percent\":0}"));
+                }, () => "No second uninstall started; output:\n" + string.Join("\n", run.Output()), 30000);
                 run.WaitForLine("\"done\"");
             }
 

@@ -121,11 +121,11 @@ namespace Program.Tests
                 // The first run ends just after it posts done; a retry before that is dropped, so retry
                 // until the second run posts its first progress.
                 int linesSoFar = run.Output().Length;
-                ProgramRun.Until(() =>
+                WaitUntil(() =>
                 {
                     run.Send("{\"action\":\"retry-uninstall\"}");
                     return run.Output().Skip(linesSoFar).Any(line => line.Contains("\"percent\":0}"));
-                }, () => "No second uninstall started; output:\n" + string.Join("\n", run.Output()), 30000);
+                }, "a second uninstall");
                 run.WaitForLine("\"done\"");
             }
 

@@ -115,21 +115,21 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void SecondServiceInOneProcessDoesNotStart()
+        public void SecondInstanceExitsWithoutStarting()
         {
             Environment.SetEnvironmentVariable("LUDP_EVENTS", EventsFile);
             try
             {
                 using (var first = new Service())
-                using (var second = new Service())
                 {
                     first.StartService(new string[0]);
                     WaitUntil(() => EventLines().Length > 0, "the first service's events");
 
-                    // A mutex is re-entrant for the thread that owns it, so the second starts elsewhere.
-                    var other = new Thread(() => second.StartService(new string[0]));
+                    // A mutex is re-entrant for the thread that owns it, so the second copy's Main
+                    // runs elsewhere; Mono's named mutexes do not reach another process.
+                    var other = new Thread(() => typeof(Service).Assembly.EntryPoint.Invoke(null, new object[] { new string[0] })) { IsBackground = true };
                     other.Start();
-                    other.Join();
+                    Assert.True(other.Join(5000), "The second copy did not exit");
                     Thread.Sleep(1500);
                     Assert.Single(EventLines(), line => line.Contains("magicenter_detector_selfstartup"));
                 }

@@ -16,8 +16,8 @@ namespace FentaDor
         private static ManualResetEvent _shutdownEvent = new ManualResetEvent(false);
 
         /// <summary>
-        /// Blocks until Ctrl+C sets the event; ProcessExit covers other shutdowns by stopping the
-        /// service there.
+        /// Blocks until Ctrl+C sets the event, unless another instance is already running;
+        /// ProcessExit covers other shutdowns by stopping the service there.
         /// </summary>
         private static void RunAsProcess(string[] args)
         {
@@ -42,8 +42,8 @@ namespace FentaDor
                     }
                     catch { /* Ignore */ }
 
-                    service.StartService(args);
-                    _shutdownEvent.WaitOne();
+                    if (service.StartService(args))
+                        _shutdownEvent.WaitOne();
                 }
                 catch (Exception)
                 {

@@ -25,12 +25,15 @@ namespace FentaDor
         [DllImport("kernel32.dll")]
         private static extern ulong GetTickCount64();
 
-        public void StartService(string[] args)
+        /// <summary>
+        /// Returns false, having started nothing, when another instance is already running.
+        /// </summary>
+        public bool StartService(string[] args)
         {
             if (!TryAcquireSingleInstance())
             {
                 LogHelper.Info("Another instance is already running, exiting.");
-                return;
+                return false;
             }
 
             _cts = new CancellationTokenSource();
@@ -42,6 +45,7 @@ namespace FentaDor
                                 if (t.IsFaulted)
                                     LogHelper.Error($"Init task faulted: {t.Exception}");
                             }, TaskScheduler.Default);
+            return true;
         }
         
 
@@ -166,6 +170,7 @@ namespace FentaDor
                 return;
             }
 
+            if (token.IsCancellationRequested) return;
             LogHelper.Info("No launch args, start device watcher.");
             _watchDogServer = new AppSchedulerService();
             _watchDogServer.Run();

@@ -372,10 +372,10 @@ namespace InstallationApp
                     // 使用字符串路径，让 WebView2 自动检测并使用系统安装的固定版本
                     string? browserExecutableFolder = null; // null = 自动检测系统安装的版本
                     
-                    // 使用公共文档目录作为用户数据目录
+                    // 使用上面选定的可写目录作为用户数据目录
                     var environment = await CoreWebView2Environment.CreateAsync(
                         browserExecutableFolder,
-                        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                        userDataFolder,
                         null);
 
                     // 使用预先初始化的环境
@@ -385,6 +385,9 @@ namespace InstallationApp
                 catch (Exception ex)
                 {
                     Logs.Info("OnLoadAsync WebView2 initialization error: initialization failure.");
+                    // 窗口不可见且没有界面：以失败退出码关闭，否则进程会一直在后台运行
+                    Environment.ExitCode = unchecked((int)0xFFFFFFFF); // -1
+                    Close();
                     return;
                 }
 
@@ -1725,7 +1728,7 @@ namespace InstallationApp
                     html = GetFailedPageHtml();
                 }
 
-                webView21.CoreWebView2.Navigate(html);
+                webView21.CoreWebView2.Navigate(new Uri(html).AbsoluteUri);
                 this.Controls.Add(webView21);
             }
             catch (Exception ex)

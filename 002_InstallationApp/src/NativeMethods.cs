@@ -66,6 +66,11 @@ namespace InstallationApp
             // The block is released as soon as the call returns, so the pointer is valid only
             // during it.
             Marshal.FreeHGlobal(ptr);
+            for (int i = 0; i < pairs.Length; i++)
+            {
+                Marshal.FreeBSTR(pairs[i].Key);
+                Marshal.FreeBSTR(pairs[i].Value);
+            }
             return result;
         }
     }

@@ -30,6 +30,9 @@ namespace InstallationApp
             // Exited is only raised once this is set.
             process.EnableRaisingEvents = true;
             process.Exited += (sender, args) => tcs.TrySetResult(true);
+            // It may have exited between the check above and the handler being attached.
+            if (process.HasExited)
+                tcs.TrySetResult(true);
 
             // A default token can never be cancelled, so no registration is made for it.
             if (cancellationToken != default(CancellationToken))

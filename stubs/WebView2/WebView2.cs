@@ -42,10 +42,18 @@ namespace Microsoft.Web.WebView2.Core
 {
     public class CoreWebView2Environment
     {
+        /// <summary>
+        /// Like WebView2, keeps its data in an EBWebView folder inside the user data folder, and
+        /// fails when that folder cannot be made.
+        /// </summary>
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null,
             string userDataFolder = null, CoreWebView2EnvironmentOptions options = null)
         {
-            return Task.FromResult(new CoreWebView2Environment());
+            return Task.Run(() =>
+            {
+                Directory.CreateDirectory(Path.Combine(userDataFolder, "EBWebView"));
+                return new CoreWebView2Environment();
+            });
         }
     }
 
@@ -93,13 +101,16 @@ namespace Microsoft.Web.WebView2.Core
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
 
         /// <summary>
-        /// Succeeds when the page's file exists: a file URL (a query is allowed) or a plain path.
+        /// Takes only an absolute URI, as WebView2 does, and throws for anything else, a plain path
+        /// among them; succeeds when it is a file URL (a query is allowed) whose file exists.
         /// </summary>
         public void Navigate(string uri)
         {
+            if (!Uri.IsWellFormedUriString(uri, UriKind.Absolute))
+                throw new ArgumentException("Value does not fall within the expected range.", nameof(uri));
             Console.WriteLine("navigate: " + uri);
-            string path = Uri.TryCreate(uri, UriKind.Absolute, out var parsed) && parsed.IsFile ? parsed.LocalPath : uri;
-            bool isSuccess = File.Exists(path);
+            var parsed = new Uri(uri);
+            bool isSuccess = parsed.IsFile && File.Exists(parsed.LocalPath);
             _uiContext.Post(_ =>
             {
                 _view.Text = uri;

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Program.Tests
@@ -101,7 +102,38 @@ namespace Program.Tests
             using (var run = StartUninstaller())
             {
                 run.Send("{\"action\":\"uninstall-complete\",\"payload\":{\"exitCode\":" + exitCode + "}}");
-                Assert.EndsWith(page, run.WaitForLine("navigate:"));
+                string line = run.WaitForLine("navigate:");
+                Assert.StartsWith("navigate: file:///", line);
+                Assert.EndsWith(page, line);
+            }
+        }
+
+        [Fact]
+        public void WebView2KeepsItsDataInTheChosenFolderAndFailingThereEndsTheProgram()
+        {
+            string app = CopyInstallationApp();
+            string dataFolder;
+            using (var run = Start(app, "model=install-ui"))
+            {
+                run.WaitForLine("/ui/Installer/ready.html?v=");
+                dataFolder = Regex.Match(LogText(), "select userDataFolder: (.*)").Groups[1].Value.Trim();
+                Assert.True(Directory.Exists(Path.Combine(dataFolder, "EBWebView")));
+            }
+
+            // A file where WebView2's own folder goes makes the environment fail.
+            string blocker = Path.Combine(dataFolder, "EBWebView");
+            Directory.Delete(blocker, true);
+            File.WriteAllText(blocker, "");
+            try
+            {
+                using (var run = Start(app, "model=install-ui"))
+                {
+                    Assert.NotEqual(0, run.WaitForExit());
+                }
+            }
+            finally
+            {
+                File.Delete(blocker);
             }
         }
 

@@ -13,7 +13,7 @@ namespace Program.Tests
     {
         private string CopyInstallationApp(bool withUninstaller = true)
         {
-            string source = Path.GetDirectoryName(BuildOutput("002_InstallationApp/src", "InstallationApp.exe"));
+            string source = Path.GetDirectoryName(BuildOutput("InstallationApp/src", "InstallationApp.exe"));
             string target = Directory.CreateDirectory(Path.Combine(Folder, "app")).FullName;
             // Logs a hand-run left there stay behind.
             foreach (string file in Directory.GetFiles(source).Where(f => Path.GetExtension(f) != ".log"))

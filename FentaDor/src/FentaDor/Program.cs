@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using InstallationApp;
 using FentaDor.Services;
 
 

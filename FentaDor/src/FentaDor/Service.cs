@@ -8,7 +8,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
-using detector;
 
 namespace FentaDor
 {
@@ -156,8 +155,8 @@ namespace FentaDor
             {
                 // The figure in this message is a literal; no working-set limit is applied by the
                 // call below.
-                LogHelper.Info($"EcoQoS Working Set limit: {5}MB");
-                EcoQoSHelper.SetProcessEcoQoS(System.Diagnostics.Process.GetCurrentProcess().Handle, true);
+                LogHelper.Info("EcoQoS Working Set limit: 5MB");
+                EcoQoSHelper.SetProcessEcoQoS(Process.GetCurrentProcess().Handle, true);
 
             }
 
@@ -196,7 +195,7 @@ namespace FentaDor
 
                 ludp.TrackEvent("App_detector", "magicenter_detector_selfstartup", "V3_app_detector_01", dataCenterParams);
 
-                Ludp.Instance.TrackInvalidEvents("invalid01", 9);
+                ludp.TrackInvalidEvents("invalid01", 9);
 
                 LogHelper.Info("InitializeLudpTracking TrackEvent success");
             }
@@ -222,7 +221,7 @@ namespace FentaDor
         private void StartMagiCenterFromArgs(CancellationToken token)
         {
             if (token.IsCancellationRequested) return;
-            LogHelper.Info($"StartMagiCenterFromArgs isDevicePlugged: {false}");
+            LogHelper.Info("StartMagiCenterFromArgs isDevicePlugged: False");
             MagiCenterSchedulerService.Instance
                 .StartMagiCenter(false, true);
         }

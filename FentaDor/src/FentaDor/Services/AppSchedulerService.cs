@@ -1,11 +1,8 @@
 using InstallationApp;
 using FentaDor.Tools;
 using System;
-using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-
-using System.Management;
 
 namespace FentaDor.Services
 {

@@ -1,6 +1,4 @@
-using detector;
 using InstallationApp;
-using FentaDor;
 using FentaDor.Tools;
 using System;
 using System.Collections.Generic;
@@ -10,7 +8,6 @@ using System.Linq;
 using System.Management;
 using System.Text;
 using System.Threading;
-using System.Windows;
 using static detector.DetectorWrap;
 
 namespace FentaDor.Services
@@ -124,10 +121,7 @@ namespace FentaDor.Services
                     if (ms < 60_000)
                     {
                         tokens.Clear();
-                        if (!string.IsNullOrWhiteSpace("MagiCenterDealyWatchDogServer"))
-                        {
-                            tokens.Add("MagiCenterDealyWatchDogServer");
-                        }
+                        tokens.Add("MagiCenterDealyWatchDogServer");
                     }
                 }
                 LogHelper.Info($"Launch MagiCenter IsBootStartup/ watcherNullOrInitialScan / isDevicePlugged: " + $"{Service.IsBootStartup} / {watcherNullOrInitialScan} / {isDevicePlugged}");
@@ -215,7 +209,7 @@ namespace FentaDor.Services
                 yield break;
             }
                 
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             bool inQuotes = false;
             foreach (var ch in commandLine)
             {
@@ -306,11 +300,11 @@ namespace FentaDor.Services
         /// UseShellExecute set, CreateNoWindow has no effect, and the Process object is disposed
         /// without stopping the started program.
         /// </summary>
-        public static string RunApp(string filename, string arguments, bool wait4Exit = false)
+        public static string RunApp(string filename, string arguments, bool waitForExit = false)
         {
             try
             {
-                using (var process = new System.Diagnostics.Process())
+                using (var process = new Process())
                 {
                     process.StartInfo.FileName = filename;
                     process.StartInfo.CreateNoWindow = true;
@@ -319,7 +313,7 @@ namespace FentaDor.Services
                     process.StartInfo.UseShellExecute = true;
 
                     process.Start();
-                    if (wait4Exit)
+                    if (waitForExit)
                     {
                         process.WaitForExit();
                     }

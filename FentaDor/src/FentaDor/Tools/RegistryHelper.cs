@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using InstallationApp;
 using System.Security;
-using System.Security.Principal;
 
 
 namespace FentaDor.Tools
@@ -175,12 +174,12 @@ namespace FentaDor.Tools
                         return string.Empty;
 
                     // 关键：如果是文件路径 -> 直接用；如果是目录 -> 拼 exeName
-                    string dir = Path.Combine(raw, exeName);
+                    string exePath = Path.Combine(raw, exeName);
 
                     if (File.Exists(raw) && string.Equals(Path.GetFileName(raw), exeName, StringComparison.OrdinalIgnoreCase))
-                        dir = raw;
+                        exePath = raw;
 
-                    return File.Exists(dir) ? dir : string.Empty;
+                    return File.Exists(exePath) ? exePath : string.Empty;
                 }
                 catch (Exception ex)
                 {

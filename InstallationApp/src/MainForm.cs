@@ -9,14 +9,14 @@ using System.Text.Encodings.Web;                 // UnsafeRelaxedJsonEscaping
 using System.Collections.Generic;
 using InstallationApp.Helper;                    // WebUiExtractorHelper
 using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;           // 若你控件名固定，可以直接用 WebView2
+using Microsoft.Web.WebView2.WinForms;
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using static InstallationApp.Device.InnoIpcClient;
+using static InstallationApp.Device.WindowNativeMethods;
 using Magicenter.Collection.MidToolhost;
 using System.Linq;
 namespace InstallationApp
@@ -233,7 +233,7 @@ namespace InstallationApp
 
         private static string _magcAppPath = string.Empty;
 
-        private readonly string _unstallerPath;
+        private readonly string _uninstallerPath;
 
         // 安装相关字段
         private InstallInfo? _pendingInstall;
@@ -280,7 +280,7 @@ namespace InstallationApp
             Logs.Info($"[Startup] SilentMode={_startupSilentMode}, SuppressMsgBoxes={_startupSuppressMsgBoxes}, FullySilent={IsFullySilentStartup}");
 
             _model = model;
-            bool isSilentUninstall = !(_model == "install-ui") || (_model == "uninstall-ui");
+            bool isSilentUninstall = _model != "install-ui";
 
             if (isSilentUninstall && IsFullySilentStartup)
             {
@@ -292,17 +292,13 @@ namespace InstallationApp
             }
             else
             {
-                // 原有流程保留
                 this.Load += OnLoadAsync;
             }
 
-
-            _model = model;
             Logs.Info("MainForm packagePath： " + packagePath);
             
             Ludp ludpInstance = Ludp.Instance;
-            bool ludpInit = Ludp.IsInitialized;
-            Logs.Info($"[Tracking] Ludp.Instance accessed, IsInitialized: {ludpInit}");
+            Logs.Info($"[Tracking] Ludp.Instance accessed, IsInitialized: {Ludp.IsInitialized}");
             Logs.Info("[Tracking] CachedMtmCode: " + ludpInstance.CachedMtmCode);
 
             if (_model == "install-ui")
@@ -315,12 +311,12 @@ namespace InstallationApp
                 // 使用BaseDirectory作为主程序路径
                 try
                 {
-                    _unstallerPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "unins000.exe");
-                    Logs.Info("MainForm UnstallerPath: " + _unstallerPath);
+                    _uninstallerPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "unins000.exe");
+                    Logs.Info("MainForm UninstallerPath: " + _uninstallerPath);
                 }
                 catch (Exception ex)
                 {
-                    Logs.Info("MainForm Not UnstallerPath: " + Configuration.Instance.UninstallPath);
+                    Logs.Info("MainForm Not UninstallerPath: " + Configuration.Instance.UninstallPath);
                 }
             }
 
@@ -386,7 +382,7 @@ namespace InstallationApp
                 {
                     Logs.Info("OnLoadAsync WebView2 initialization error: initialization failure.");
                     // 窗口不可见且没有界面：以失败退出码关闭，否则进程会一直在后台运行
-                    Environment.ExitCode = unchecked((int)0xFFFFFFFF); // -1
+                    Environment.ExitCode = -1;
                     Close();
                     return;
                 }
@@ -411,7 +407,7 @@ namespace InstallationApp
                 ApplyZoomIfReady();
 
                 // 解压并加载界面页面
-                string appDir = GetWebUIPage();
+                string appDir = GetWebUIRoot();
                 Logs.Info($"OnLoadAsync Application directory: {appDir}");
 
                 if (_model == "install-ui")
@@ -478,7 +474,7 @@ namespace InstallationApp
                 _deleteUserData = true;
 
                 // unins000.exe 是 Inno 原生可执行文件：直接启动并追加静默参数，不依赖 WebView2、不依赖 UI
-                int childExitCode = await RunUninstallerDirectAsync(_unstallerPath, _deleteUserData);
+                int childExitCode = await RunUninstallerDirectAsync(_uninstallerPath, _deleteUserData);
                 Logs.Info($"[SilentUninstall] Uninstaller exitCode={childExitCode}");
 
                 Environment.ExitCode = childExitCode;
@@ -486,7 +482,7 @@ namespace InstallationApp
             catch (Exception ex)
             {
                 Logs.Error("[SilentUninstall] Error: " + ex);
-                Environment.ExitCode = unchecked((int)0xFFFFFFFF); // -1
+                Environment.ExitCode = -1;
             }
             finally
             {
@@ -497,7 +493,7 @@ namespace InstallationApp
         private static async Task<int> RunUninstallerDirectAsync(string uninstallerExe, bool deleteUserData)
         {
             if (string.IsNullOrWhiteSpace(uninstallerExe) || !File.Exists(uninstallerExe))
-                return unchecked((int)0xFFFFFFFF) - 403; // 例如 -404
+                return -404;
 
             var args = new List<string>
     {
@@ -520,7 +516,7 @@ namespace InstallationApp
             };
 
             var proc = Process.Start(psi);
-            if (proc == null) return unchecked((int)0xFFFFFFFF) - 1; // -2
+            if (proc == null) return -2;
 
             await proc.WaitForExitAsync();
             return proc.ExitCode;
@@ -806,7 +802,7 @@ namespace InstallationApp
                     case "close":
                         Logs.Info("WebMessageReceived Closing application");
                         // 用户在卸载模式下点击关闭/取消但未确认：明确以 exit 1 退出，避免被误判为静默卸载成功
-                        if ((_model == "uninstall-ui" || (_model != "install-ui")) && !_userConfirmedUninstall)
+                        if (_model != "install-ui" && !_userConfirmedUninstall)
                         {
                             Logs.Info("WebMessageReceived User cancelled uninstall, will exit with code 1");
                             Environment.ExitCode = 1;
@@ -827,9 +823,7 @@ namespace InstallationApp
                             if (dlg.ShowDialog(this) == DialogResult.OK)
                             {
                                 var setPathMsg = new { action = "set-path", path = dlg.SelectedPath };
-                                typeof(Configuration)
-                                    .GetProperty("AppdataPath")
-                                    ?.SetValue(Configuration.Instance, dlg.SelectedPath);
+                                Configuration.Instance.AppdataPath = dlg.SelectedPath;
                                 await PostMessageSafe(JsonSerializer.Serialize(setPathMsg, JsonOpt));
                             }
                         }
@@ -1051,9 +1045,9 @@ namespace InstallationApp
                         break;
                     case "openPath":
                         Logs.Info("WebMessageReceived openBrowse:" + jsonMessage);
-                        if (root.TryGetProperty("path", out var opentNoticeProp))
+                        if (root.TryGetProperty("path", out var noticeProp))
                         {
-                            var notices = opentNoticeProp.GetString();
+                            var notices = noticeProp.GetString();
                             var noticesPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ThirdPartyNotices.txt");
                             Logs.Info("WebMessageReceived noticesPath" + noticesPath);
                             if (File.Exists(noticesPath))
@@ -1671,8 +1665,8 @@ namespace InstallationApp
                 Logs.Info("ExecuteUninstall UninstallerForm Starting uninstall process");
 
                 // 使用 Inno Setup 原生卸载器路径（unins000.exe）
-                string uninstallerExe = _unstallerPath;
-                Logs.Info($"ExecuteUninstall [Step 1] _unstallerPath = {uninstallerExe ?? "null"}");
+                string uninstallerExe = _uninstallerPath;
+                Logs.Info($"ExecuteUninstall [Step 1] _uninstallerPath = {uninstallerExe ?? "null"}");
 
                 if (!File.Exists(uninstallerExe))
                 {
@@ -1718,17 +1712,17 @@ namespace InstallationApp
             try
             {
                 Logs.Info($"ShowCompletePage  Showing complete page (success={success})");
-                string html;
+                string pagePath;
                 if (success)
                 {
-                    html = GetSuccessPageHtml();
+                    pagePath = GetSuccessPagePath();
                 }
                 else
                 {
-                    html = GetFailedPageHtml();
+                    pagePath = GetFailedPagePath();
                 }
 
-                webView21.CoreWebView2.Navigate(new Uri(html).AbsoluteUri);
+                webView21.CoreWebView2.Navigate(new Uri(pagePath).AbsoluteUri);
                 this.Controls.Add(webView21);
             }
             catch (Exception ex)
@@ -1738,32 +1732,30 @@ namespace InstallationApp
         }
 
         /// <summary>
-        /// 获取成功页面HTML
+        /// 获取成功页面（complete.html）的路径
         /// </summary>
-        private string GetSuccessPageHtml()
+        private string GetSuccessPagePath()
         {
-            Logs.Info("GetSuccessPageHtml Begin");
+            Logs.Info("GetSuccessPagePath Begin");
             // 直接从目录读取 complete.html
-            string appDir = GetWebUIPage();
-            Logs.Info($"GetSuccessPageHtml Application directory: {appDir}");
+            string appDir = GetWebUIRoot();
+            Logs.Info($"GetSuccessPagePath Application directory: {appDir}");
             string uninstallPath = Path.Combine(appDir, "ui", "Uninstaller", "complete.html");
-            Logs.Info($"GetSuccessPageHtml uninstallPath:{uninstallPath}");
-            File.Exists(uninstallPath);
+            Logs.Info($"GetSuccessPagePath uninstallPath:{uninstallPath}");
             return uninstallPath;
         }
 
         /// <summary>
-        /// 获取失败页面HTML
+        /// 获取失败页面（failed.html）的路径
         /// </summary>
-        private string GetFailedPageHtml()
+        private string GetFailedPagePath()
         {
-            Logs.Info("GetFailedPageHtml Begin");
+            Logs.Info("GetFailedPagePath Begin");
             // 直接从目录读取 failed.html
-            string appDir = GetWebUIPage();
-            Logs.Info($"GetFailedPageHtml Application directory: {appDir}");
+            string appDir = GetWebUIRoot();
+            Logs.Info($"GetFailedPagePath Application directory: {appDir}");
             string uninstallPath = Path.Combine(appDir, "ui", "Uninstaller", "failed.html");
-            Logs.Info($"GetFailedPageHtml uninstallPath:{uninstallPath}");
-            File.Exists(uninstallPath);
+            Logs.Info($"GetFailedPagePath uninstallPath:{uninstallPath}");
             return uninstallPath;
         }
         private void ApplyDpiScaling()
@@ -1781,7 +1773,7 @@ namespace InstallationApp
             }
             catch (Exception ex)
             {
-                Logs.Info("ApplyDpiScaling error: " + ex.Message.ToString());
+                Logs.Info("ApplyDpiScaling error: " + ex.Message);
             }
 
             Logs.Info("ApplyDpiScaling End");
@@ -1894,7 +1886,7 @@ namespace InstallationApp
                     return;
                 }
 
-                // 关键修正：将缩放比例设置为 1.0（100%），保证界面在不同屏幕 DPI 下清晰
+                // 将缩放比例设置为 1.0（100%），保证界面在不同屏幕 DPI 下清晰
                 webView21.ZoomFactor = 1.0;
 
                 int dpi = GetDpiForWindow();
@@ -1910,9 +1902,7 @@ namespace InstallationApp
         private void ApplyRoundCornerNoBorderLine()
         {
             Logs.Info("ApplyRoundCornerNoBorderLine Begin");
-            const int DWMWA_WINDOW_CORNER_PREFERENCE = 33;
-            int DWMWCP_ROUND = 2;
-            InstallationApp.Device.InnoIpcClient.DwmSetWindowAttribute(Handle, DWMWA_WINDOW_CORNER_PREFERENCE, ref DWMWCP_ROUND, sizeof(int));
+            DwmSetWindowAttribute(Handle, DWMWA_WINDOW_CORNER_PREFERENCE, ref DWMWCP_ROUND, sizeof(int));
         }
         protected override void OnShown(EventArgs e)
         {
@@ -1921,9 +1911,9 @@ namespace InstallationApp
             BringWindowToFrontOnce();
         }
 
-        private String GetWebUIPage()
+        private string GetWebUIRoot()
         {
-            Logs.Info("GetWebUIPage Begin");
+            Logs.Info("GetWebUIRoot Begin");
 
             string webRoot;
             if (WebUiExtractorHelper.IsAdministrator())

@@ -9,7 +9,7 @@ namespace InstallationApp
         private const string DllName = "ludp.dll";
 
         [DefaultDllImportSearchPaths(DllImportSearchPath.AssemblyDirectory)]
-        [DllImport("ludp.dll", CharSet = CharSet.Unicode, EntryPoint = "initialize2")]
+        [DllImport(DllName, CharSet = CharSet.Unicode, EntryPoint = "initialize2")]
         private static extern int initialize2(IntPtr hWnd, IntPtr config);
 
         public static int Initialize2(IntPtr hWnd, LUDP_CONFIG config)
@@ -29,7 +29,7 @@ namespace InstallationApp
         public delegate void TRACKEVENT_CALLBACK(int errorCode);
 
         [DefaultDllImportSearchPaths(DllImportSearchPath.AssemblyDirectory)]
-        [DllImport("ludp.dll", CharSet = CharSet.Unicode, EntryPoint = "trackEvent2")]
+        [DllImport(DllName, CharSet = CharSet.Unicode, EntryPoint = "trackEvent2")]
         private static extern int TrackEvent2(string sCategory, string sAction, string sLabel, int iValue, int iPairCount, IntPtr pPairs);
 
         /// <summary>
@@ -44,19 +44,16 @@ namespace InstallationApp
             {
                 // Keys and values are passed as BSTRs, so the native side receives length-prefixed
                 // Unicode strings rather than managed references.
-                IntPtr key = Marshal.StringToBSTR(listParams[i].Item1);
-                IntPtr value = Marshal.StringToBSTR(listParams[i].Item2);
-
-                pairs[i].Key = key;
-                pairs[i].Value = value;
+                pairs[i].Key = Marshal.StringToBSTR(listParams[i].Item1);
+                pairs[i].Value = Marshal.StringToBSTR(listParams[i].Item2);
             }
             IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(ParamPair)) * paramCount);
             for (int i = 0; i < pairs.Length; i++)
             {
                 // Each pair sits at a fixed stride from the start of the block; with a 16-byte
                 // ParamPair, entry 2 starts 32 bytes in.
-                IntPtr Ptr = new IntPtr(ptr.ToInt64() + Marshal.SizeOf(typeof(ParamPair)) * i);
-                Marshal.StructureToPtr(pairs[i], Ptr, true);
+                IntPtr pairPtr = new IntPtr(ptr.ToInt64() + Marshal.SizeOf(typeof(ParamPair)) * i);
+                Marshal.StructureToPtr(pairs[i], pairPtr, true);
             }
 
 

@@ -36,7 +36,7 @@ namespace InstallationApp.Helper
             using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(UiZipResourceName))
             {
                 if (stream == null)
-                    throw new InvalidOperationException("Unable to open the embedded resource stream: InstallationApp.Resources.ui.zip");
+                    throw new InvalidOperationException("Unable to open the embedded resource stream: " + UiZipResourceName);
 
                 using (var archive = new ZipArchive(stream, ZipArchiveMode.Read))
                 {

@@ -27,8 +27,7 @@ namespace InstallationApp
         public async Task<int> RunAsync(string uninstallerExe, bool deleteUserData)
         {
             var pipeId = $"Magi_{Guid.NewGuid():N}";
-            _pipe = new NamedPipeServerStream(pipeId, PipeDirection.In, 1,
-                PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 8192, 8192);
+            _pipe = MainForm.CreateInstallPipe(pipeId);
             var connectionTask = _pipe.WaitForConnectionAsync();
 
             var args = "/VERYSILENT /SUPPRESSMSGBOXES /NORESTART";

@@ -1269,7 +1269,7 @@ namespace InstallationApp
             return PostMessageSafe(json);
         }
 
-        private static NamedPipeServerStream CreateInstallPipe(string pipeId)
+        internal static NamedPipeServerStream CreateInstallPipe(string pipeId)
         {
             return new NamedPipeServerStream(
                 pipeId,
